@@ -335,7 +335,8 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 				{
 					// Page 1 alone sets the output size for every page. With margins, only the
 					// width grows by 15%, while the height and rotation are kept.
-					pdfPageSize = new Rectangle(pdfReader.GetPageSizeWithRotation(1).Width * 1.15f, pdfReader.GetPageSizeWithRotation(1).Height, pdfReader.GetPageSizeWithRotation(1).Rotation);
+					pdfPageSize = pdfReader.GetPageSizeWithRotation(1);
+					pdfPageSize.Right = pdfPageSize.Left + pdfPageSize.Width * 1.15f;
 				}
 				else
 				{
@@ -346,7 +347,7 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 
 				// Metadaten überschreiben
 				SetConsoleText("\r\n" + "Copy metatdata...");
-				Dictionary<string, string> info = pdfReader.Info;
+				IDictionary<string, string> info = pdfReader.Info;
 				pdfWriter.PdfVersion = pdfReader.PdfVersion;
 				string title = "";
 				// TryGetValue leaves a null value when a key is missing, and that null is then
