@@ -464,10 +464,8 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 				SetConsoleText("\r\n" + "Start merging...");
 				for (int i = 1; i <= pdfReader.NumberOfPages; i++)
 				{
-					// Integer division runs first: with 30 pages, 80 / 30 = 2, so the last page
-					// reports 60, not 80. With more than 80 pages, 80 / n is 0 and every page
-					// reports 0 until the final 100.
-					int progressValue = (80 / pdfReader.NumberOfPages) * i;
+					// Multiplied before dividing, so the last page reports 80 for any page count.
+					int progressValue = 80 * i / pdfReader.NumberOfPages;
 					backgroundWorkerMerge.ReportProgress(progressValue);
 										
 					//neue Seite hinzufügen
@@ -544,7 +542,7 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 									if (_x >= width)
 									{
 										_x = width-20;
-										SetConsoleText("Comment position corrected (was not on page)!");
+										SetConsoleText("\r\n" + "Comment position corrected (was not on page)!");
 									}
 									if (_y < 0)
 									{
@@ -573,9 +571,9 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 						{
 							//add parent root layer
 							layerMember.AddMember(annotationRootLayer);
-							// A remark counts for page i when its stored page value minus one
-							// equals i. Remarks whose value does not fit any page are never drawn.
-							if (int.Parse(remarkPages[j]) - 1 == i)
+							// Remark page numbers are stored zero-based like those of the comments,
+							// so one is added to match the one-based page number i.
+							if (int.Parse(remarkPages[j]) + 1 == i)
 							{
 								// Layer with image
 								PdfLayer imgLayer = new PdfLayer(remarkPaths[j], pdfWriter);
