@@ -64,7 +64,8 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note.Tests
 			return WindowsPath("book.pdf");
 		}
 
-		private void WriteNotes(string remark, string bookmark)
+		// One handwritten note, stored for the first page, and the given comments.
+		private void WriteNotes(string bookmark)
 		{
 			string notes = Path.Combine(folder, "asusebook", "private", "book.pdf_1");
 			Directory.CreateDirectory(notes);
@@ -72,7 +73,7 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note.Tests
 			{
 				bitmap.Save(Path.Combine(notes, "note0.png"), System.Drawing.Imaging.ImageFormat.Png);
 			}
-			File.WriteAllText(Path.Combine(notes, "remark"), remark);
+			File.WriteAllText(Path.Combine(notes, "remark"), "[\n  {\n    \"path\": \"note0.png\",\n    \"text\": \"0\"\n  }\n]\n");
 			File.WriteAllText(Path.Combine(notes, "bookmark"), bookmark);
 		}
 
@@ -117,7 +118,6 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note.Tests
 		public void Merge_writes_pages_metadata_comments_and_note_layers()
 		{
 			WriteNotes(
-				"[\n  {\n    \"path\": \"note0.png\",\n    \"text\": \"0\"\n  }\n]\n",
 				"[\n  {\n    \"unit\": 1,\n    \"x\": 300,\n    \"y\": 400,\n    \"text\": \"say \"hi\" here\",\n    \"time\": \"2011\"\n  },\n" +
 				"  {\n    \"unit\": 2,\n    \"x\": 5000,\n    \"y\": 400,\n    \"text\": \"far right\",\n    \"time\": \"2012\"\n  }\n]\n");
 			FormApplication form = Merge(WriteInput(3), WindowsPath("out.pdf"), false, true, true);
@@ -160,7 +160,7 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note.Tests
 		[Fact]
 		public void Merge_with_margins_and_both_options_off_widens_pages_and_skips_notes()
 		{
-			WriteNotes("[\n  {\n    \"path\": \"note0.png\",\n    \"text\": \"0\"\n  }\n]\n", "[\n  {\n    \"unit\": 0,\n    \"x\": 300,\n    \"y\": 400,\n    \"text\": \"a\",\n    \"time\": \"2011\"\n  }\n]\n");
+			WriteNotes("[\n  {\n    \"unit\": 0,\n    \"x\": 300,\n    \"y\": 400,\n    \"text\": \"a\",\n    \"time\": \"2011\"\n  }\n]\n");
 			FormApplication form = Merge(WriteInput(1), WindowsPath("out.pdf"), true, false, false);
 
 			PdfReader reader = new PdfReader(Path.Combine(folder, "out.pdf"));
@@ -178,7 +178,7 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note.Tests
 		[Fact]
 		public void Merge_into_missing_output_folder_shows_and_logs_the_IOException()
 		{
-			WriteNotes("[]\n", "[]\n");
+			WriteNotes("[]\n");
 			FormApplication form = Merge(WriteInput(1), WindowsPath("missing\\out.pdf"), false, true, true);
 
 			Assert.Equal(1, messageBoxes);
