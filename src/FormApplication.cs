@@ -321,7 +321,9 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 			}
 
 			// Only IOException is caught. Parse errors or PDF errors escape DoWork, and the worker
-			// then ends with the error set on its completion arguments.
+			// then ends with the error set on its completion arguments, which are shown there.
+			// The library does not close the output stream, so it is closed here in every case.
+			FileStream outputStream = null;
 			try
 			{
 				//PDF einlesen
@@ -343,7 +345,7 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 					pdfPageSize = pdfReader.GetPageSizeWithRotation(1);
 				}
 				Document pdfDocument = new Document(pdfPageSize);
-				PdfWriter pdfWriter = PdfWriter.GetInstance(pdfDocument, new FileStream(outputPDFpath, FileMode.Create));
+				PdfWriter pdfWriter = PdfWriter.GetInstance(pdfDocument, outputStream = new FileStream(outputPDFpath, FileMode.Create));
 
 				// Metadaten überschreiben
 				SetConsoleText("\r\n" + "Copy metatdata...");
@@ -372,23 +374,24 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 				if (remarkFileExists && checkBox_remarks.Checked)
 				{
 					SetConsoleText("\r\n" + "Processing handwritten annotations...");
-					StreamReader remarkReader = new System.IO.StreamReader(remarks);
-					while (!remarkReader.EndOfStream)
+					using (StreamReader remarkReader = new System.IO.StreamReader(remarks))
 					{
-						string lineText = remarkReader.ReadLine();
-						if (lineText.Contains("path"))
+						while (!remarkReader.EndOfStream)
 						{
-							// The fourth field between quotes is the value of a "key": "value"
-							// line. Paths and page numbers are paired by index, so each "path"
-							// line must have a matching "text" line.
-							remarkPaths.Add(lineText.Split('"')[3]);
-						}
-						else if (lineText.Contains("text"))
-						{
-							remarkPages.Add(lineText.Split('"')[3]);
+							string lineText = remarkReader.ReadLine();
+							if (lineText.Contains("path"))
+							{
+								// The fourth field between quotes is the value of a "key": "value"
+								// line. Paths and page numbers are paired by index, so each "path"
+								// line must have a matching "text" line.
+								remarkPaths.Add(lineText.Split('"')[3]);
+							}
+							else if (lineText.Contains("text"))
+							{
+								remarkPages.Add(lineText.Split('"')[3]);
+							}
 						}
 					}
-					remarkReader.Close();
 				}
 				else
 				{
@@ -404,46 +407,47 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 				if (bookmarkFileExists && checkBox_bookmarks.Checked)
 				{
 					SetConsoleText("\r\n" + "Processing comments...");
-					StreamReader bookmarkReader = new System.IO.StreamReader(bookmarks);
-					while (!bookmarkReader.EndOfStream)
+					using (StreamReader bookmarkReader = new System.IO.StreamReader(bookmarks))
 					{
-						string lineText = bookmarkReader.ReadLine();
-						if (lineText.Contains(@"""unit"""))
+						while (!bookmarkReader.EndOfStream)
 						{
-							// Each value is the part after the first colon, with spaces and
-							// trailing commas removed. The five lists are filled in file order and
-							// are later read by the same index, so every comment entry must carry
-							// all five keys.
-							bookmarkPages.Add(lineText.Split(':')[1].Replace(" ","").Replace(",",""));
-						}
-						else if (lineText.Contains(@"""x"""))
-						{
-							bookmarkX.Add(lineText.Split(':')[1].Replace(" ","").Replace(",",""));
-						}
-						else if (lineText.Contains(@"""y"""))
-						{
-							bookmarkY.Add(lineText.Split(':')[1].Replace(" ","").Replace(",",""));
-						}
-						else if (lineText.Contains(@"""text"""))
-						{
-							string text_extended = "";
-							string[] splittedLine = lineText.Split('"');
-							// The comment text may itself contain quotes, which split it into
-							// several pieces. The pieces from index 3 up to the one before the
-							// closing quote are joined back together with quotes restored.
-							for (int i = 3; i < splittedLine.Length-2; i++)
+							string lineText = bookmarkReader.ReadLine();
+							if (lineText.Contains(@"""unit"""))
 							{
-								text_extended += splittedLine[i] + "\"";
+								// Each value is the part after the first colon, with spaces and
+								// trailing commas removed. The five lists are filled in file order and
+								// are later read by the same index, so every comment entry must carry
+								// all five keys.
+								bookmarkPages.Add(lineText.Split(':')[1].Replace(" ","").Replace(",",""));
 							}
-							text_extended += splittedLine[splittedLine.Length-2];
-							bookmarkTexts.Add(text_extended);
-						}
-						else if (lineText.Contains(@"""time"""))
-						{
-							bookmarkTimes.Add(lineText.Split(':')[1].Replace(" ",""));
+							else if (lineText.Contains(@"""x"""))
+							{
+								bookmarkX.Add(lineText.Split(':')[1].Replace(" ","").Replace(",",""));
+							}
+							else if (lineText.Contains(@"""y"""))
+							{
+								bookmarkY.Add(lineText.Split(':')[1].Replace(" ","").Replace(",",""));
+							}
+							else if (lineText.Contains(@"""text"""))
+							{
+								string text_extended = "";
+								string[] splittedLine = lineText.Split('"');
+								// The comment text may itself contain quotes, which split it into
+								// several pieces. The pieces from index 3 up to the one before the
+								// closing quote are joined back together with quotes restored.
+								for (int i = 3; i < splittedLine.Length-2; i++)
+								{
+									text_extended += splittedLine[i] + "\"";
+								}
+								text_extended += splittedLine[splittedLine.Length-2];
+								bookmarkTexts.Add(text_extended);
+							}
+							else if (lineText.Contains(@"""time"""))
+							{
+								bookmarkTimes.Add(lineText.Split(':')[1].Replace(" ",""));
+							}
 						}
 					}
-					bookmarkReader.Close();
 				}
 				else
 				{
@@ -518,7 +522,7 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 									_x = (int.Parse(bookmarkX[j]) + offset_x) * (width / pointPage_width);
 									// Positions past the right edge are pulled back to 20 points
 									// inside the page. A negative Y is placed 20 points above the
-									// page height.
+									// page bottom.
 									if (_x >= width)
 									{
 										_x = width-20;
@@ -526,7 +530,7 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 									}
 									if (_y < 0)
 									{
-										_y = height + 20.0f;
+										_y = 20.0f;
 										SetConsoleText("\r\n" + "Comment position corrected (was not on page)!");
 									}
 								}
@@ -546,7 +550,7 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 									}
 									if (_y < 0)
 									{
-										_y = height + 20.0f;
+										_y = 20.0f;
 										SetConsoleText("\r\n" + "Comment position corrected (was not on page)!");
 									}
 								}
@@ -626,6 +630,13 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 				MessageBox.Show(ex.Message, "IOException", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				SetConsoleText("\r\n" + ex.Message);
 			}
+			finally
+			{
+				if (outputStream != null)
+				{
+					outputStream.Close();
+				}
+			}
 		}
 		
 		
@@ -642,10 +653,10 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 				if (textBox_outputPDF.Text != "")
 				{
 					int lastSlash = textBox_outputPDF.Text.LastIndexOf("\\");
-					// The directory is taken without its trailing backslash, and one is added back
-					// below. With no backslash, LastIndexOf returns -1 and Substring throws.
-					string outputDirectory = textBox_outputPDF.Text.Substring(0,lastSlash + 0);
-					openFileDialogOutputPDF.FileName = outputDirectory + "\\" + outputFileName;
+					// The directory is taken with its trailing backslash. With no backslash,
+					// LastIndexOf returns -1 and the directory is empty, so the name stands alone.
+					string outputDirectory = textBox_outputPDF.Text.Substring(0,lastSlash + 1);
+					openFileDialogOutputPDF.FileName = outputDirectory + outputFileName;
 				}
 				else
 				{
@@ -709,6 +720,11 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 		
 		private void backgroundWorkerMerge_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			if (e.Error != null)
+			{
+				MessageBox.Show(e.Error.Message, e.Error.GetType().Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
+				SetConsoleText("\r\n" + e.Error.Message);
+			}
 			EnableButtons();
 		}
 		

@@ -77,6 +77,31 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note.Tests
 			File.WriteAllText(Path.Combine(notes, "bookmark"), bookmark);
 		}
 
+		// Presses OK in each dialog or message box that opens beside the form, as a person would: the
+		// timer ticks inside the modal loop of a box on this thread, and reaches the worker's through Invoke.
+		private System.Windows.Forms.Timer PressOk(Form form)
+		{
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+			timer.Interval = 200;
+			timer.Tick += (sender, e) =>
+			{
+				foreach (Form open in Application.OpenForms)
+				{
+					if (open != form && open.AcceptButton != null)
+					{
+						if (open.Text.EndsWith("Exception"))
+						{
+							messageBoxes++;
+						}
+						open.Invoke(new MethodInvoker(open.AcceptButton.PerformClick));
+						break;
+					}
+				}
+			};
+			timer.Start();
+			return timer;
+		}
+
 		private FormApplication Merge(string input, string output, bool margins, bool remarks, bool bookmarks)
 		{
 			FormApplication form = new FormApplication();
@@ -87,24 +112,16 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note.Tests
 			Field<CheckBox>(form, "checkBox_remarks").Checked = remarks;
 			Field<CheckBox>(form, "checkBox_bookmarks").Checked = bookmarks;
 			Field<BackgroundWorker>(form, "backgroundWorkerMerge").ProgressChanged += (sender, e) => progress.Add(e.ProgressPercentage);
+			System.Windows.Forms.Timer timer = PressOk(form);
 			ClickButton(form, "button_merge");
 			Assert.False(Field<Button>(form, "button_merge").Enabled);
 			DateTime end = DateTime.Now.AddSeconds(60);
 			while (!Field<Button>(form, "button_merge").Enabled && DateTime.Now < end)
 			{
 				Application.DoEvents();
-				// The merge's IOException branch opens a modal message box from the worker thread.
-				foreach (Form open in Application.OpenForms)
-				{
-					if (open.Text == "IOException")
-					{
-						messageBoxes++;
-						open.Invoke(new MethodInvoker(open.Close));
-						break;
-					}
-				}
 				Thread.Sleep(10);
 			}
+			timer.Dispose();
 			Assert.True(Field<Button>(form, "button_merge").Enabled, "merge did not end");
 			return form;
 		}
@@ -119,9 +136,12 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note.Tests
 		{
 			WriteNotes(
 				"[\n  {\n    \"unit\": 1,\n    \"x\": 300,\n    \"y\": 400,\n    \"text\": \"say \"hi\" here\",\n    \"time\": \"2011\"\n  },\n" +
-				"  {\n    \"unit\": 2,\n    \"x\": 5000,\n    \"y\": 400,\n    \"text\": \"far right\",\n    \"time\": \"2012\"\n  }\n]\n");
+				"  {\n    \"unit\": 2,\n    \"x\": 5000,\n    \"y\": 400,\n    \"text\": \"far right\",\n    \"time\": \"2012\"\n  },\n" +
+				"  {\n    \"unit\": 2,\n    \"x\": 300,\n    \"y\": 5000,\n    \"text\": \"far down\",\n    \"time\": \"2013\"\n  }\n]\n");
 			FormApplication form = Merge(WriteInput(3), WindowsPath("out.pdf"), false, true, true);
 
+			// The output is closed: nothing holds it open any more.
+			File.Open(Path.Combine(folder, "out.pdf"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
 			PdfReader reader = new PdfReader(Path.Combine(folder, "out.pdf"));
 			Assert.Equal(3, reader.NumberOfPages);
 			Assert.Equal("Book title", reader.Info["Title"]);
@@ -135,7 +155,11 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note.Tests
 			PdfDictionary comment = (PdfDictionary)PdfReader.GetPdfObject(annotations[0]);
 			Assert.Equal(PdfName.Text, comment.GetAsName(PdfName.Subtype));
 			Assert.Equal("say \"hi\" here", comment.GetAsString(PdfName.Contents).ToString());
-			Assert.Equal(1, reader.GetPageN(3).GetAsArray(PdfName.Annots).Size);
+			// Comments off the page are moved 20 points inside its right and bottom edges.
+			PdfArray corrected = reader.GetPageN(3).GetAsArray(PdfName.Annots);
+			Assert.Equal(2, corrected.Size);
+			Assert.Equal(592f, ((PdfDictionary)PdfReader.GetPdfObject(corrected[0])).GetAsArray(PdfName.Rect).GetAsNumber(0).FloatValue);
+			Assert.Equal(20f, ((PdfDictionary)PdfReader.GetPdfObject(corrected[1])).GetAsArray(PdfName.Rect).GetAsNumber(1).FloatValue);
 
 			// One layer per page; the note image stored for page 0 is a child of page 1's layer.
 			PdfArray order = reader.Catalog.GetAsDict(PdfName.Ocproperties).GetAsDict(PdfName.D).GetAsArray(PdfName.Order);
@@ -194,21 +218,8 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note.Tests
 			Directory.CreateDirectory(Path.Combine(folder, "out"));
 			Field<TextBox>(form, "textBoxPDF").Text = WriteInput(1);
 			Field<TextBox>(form, "textBox_outputPDF").Text = WindowsPath("out\\old.pdf");
-			// Each "..." opens a modal file dialog: a timer inside its loop presses its OK button.
-			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
-			timer.Interval = 200;
-			timer.Tick += (sender, e) =>
-			{
-				foreach (Form open in Application.OpenForms)
-				{
-					if (open != form && open.AcceptButton != null)
-					{
-						open.AcceptButton.PerformClick();
-						break;
-					}
-				}
-			};
-			timer.Start();
+			// Each "..." opens a modal file dialog.
+			System.Windows.Forms.Timer timer = PressOk(form);
 
 			ClickButton(form, "button_ChoosePDF");
 			Assert.Equal(Path.Combine(folder, "book.pdf"), Field<TextBox>(form, "textBoxPDF").Text);
@@ -216,16 +227,22 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note.Tests
 			Field<TextBox>(form, "textBoxPDF").Text = WindowsPath("book.pdf");
 			ClickButton(form, "button_outputPDF");
 			Assert.Equal(Path.Combine(folder, "out", "book_merged.pdf"), Field<TextBox>(form, "textBox_outputPDF").Text);
+			// A bare output name has no folder to keep: the new name stands alone.
+			Field<TextBox>(form, "textBox_outputPDF").Text = "old.pdf";
+			ClickButton(form, "button_outputPDF");
+			Assert.Equal("book_merged.pdf", Path.GetFileName(Field<TextBox>(form, "textBox_outputPDF").Text));
 			timer.Dispose();
 			form.Dispose();
 		}
 
 		[Fact]
-		public void Merge_without_notes_folder_ends_with_controls_unlocked()
+		public void Merge_without_notes_folder_shows_the_error_and_unlocks_the_controls()
 		{
 			FormApplication form = Merge(WriteInput(1), WindowsPath("out.pdf"), false, true, true);
 
 			Assert.False(File.Exists(Path.Combine(folder, "out.pdf")));
+			Assert.Equal(1, messageBoxes);
+			Assert.Contains("Start process!\r\nCould not find a part of the path", Field<TextBox>(form, "textBox_console").Text);
 			Assert.True(Field<TextBox>(form, "textBoxPDF").Enabled);
 			Assert.True(Field<CheckBox>(form, "checkBox_remarks").Enabled);
 			form.Dispose();
