@@ -359,9 +359,9 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 				string author = "";
 				info.TryGetValue("Author", out author);
 				pdfDocument.AddAuthor(author); // Author
-				string key = "";
-				info.TryGetValue("Keywords", out key);
-				pdfDocument.AddKeywords(key); // Keywords
+				string keywords = "";
+				info.TryGetValue("Keywords", out keywords);
+				pdfDocument.AddKeywords(keywords); // Keywords
 
 				//PDF Dokument öffnen
 				pdfDocument.Open();
