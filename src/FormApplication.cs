@@ -345,7 +345,8 @@ namespace Free_PDF_Annotation_Merger_for_eee_Note
 					pdfPageSize = pdfReader.GetPageSizeWithRotation(1);
 				}
 				Document pdfDocument = new Document(pdfPageSize);
-				PdfWriter pdfWriter = PdfWriter.GetInstance(pdfDocument, outputStream = new FileStream(outputPDFpath, FileMode.Create));
+				outputStream = new FileStream(outputPDFpath, FileMode.Create);
+				PdfWriter pdfWriter = PdfWriter.GetInstance(pdfDocument, outputStream);
 
 				// Metadaten überschreiben
 				SetConsoleText("\r\n" + "Copy metatdata...");
